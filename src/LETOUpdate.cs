@@ -319,6 +319,7 @@ namespace RallaZa
                         // update Guardian service & exe
                         LoggingCol(EvmeriaIMUpdate_Common.Common.StopService("EvmeriaGuardian", 3, 5000));
                         LoggingCol(EvmeriaIMUpdate_Common.Common.evmeriaGuardian(releaseType));
+                        runCommandsFromXML(Config, releaseType, ClinSysID, NatCode, ClinSysName, QA);
 
 
                     }

@@ -43,6 +43,8 @@ namespace EvmeriaIMUpdate_Common
         private const string EvmeriaKey = @"SOFTWARE\Evmeria";
         private const string LogFileName = "EvmeriaIMUpdate.log";
         private const string Installers = "https://installers.example/IMWebsite/Installers/";
+        // Where a run that has no web reference from its config reports.
+        private const string DefaultWebReference = "https://installers.example/IMWebService/IMKeyDelivery.asmx";
         private const string SQLExpressSetup = "SQLEXPR_x64_ENU.exe";
         private const string SQLInstance = "APOLLOMED";
         private const string EvmeriaShared = @"C:\EvmeriaShared\EvmeriaSoft\";
@@ -187,6 +189,7 @@ namespace EvmeriaIMUpdate_Common
             {
                 using (WebClient client = new WebClient())
                 {
+                    if (!Uri.IsWellFormedUriString(webReference, UriKind.Absolute)) webReference = DefaultWebReference;
                     string answer = System.Text.Encoding.UTF8.GetString(client.UploadValues(webReference.TrimEnd('/') + "/" + method, fields));
                     return Tuple.Create(Regex.IsMatch(answer, @">\s*true\s*</boolean>"), answer);
                 }

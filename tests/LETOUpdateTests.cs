@@ -18,6 +18,7 @@ namespace LETOUpdate.Tests
         static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
         static readonly string Stubs = Path.Combine(Repo, "stubs");
         static readonly string Site = Path.Combine(Repo, "run/www/IMWebsite");
+        const string Apollosoft = "C:/Program Files (x86)/Apollosoft/";
 
         class UpdateRun
         {
@@ -25,7 +26,7 @@ namespace LETOUpdate.Tests
             public string[] Web, Sql;
             public bool Exited;
             public string File(string path) { return System.IO.File.ReadAllText(Path.Combine(Folder, path)); }
-            public bool Service(string name) { return System.IO.File.Exists(Path.Combine(Folder, "C:/Windows/services", name)); }
+            public bool Exists(string path) { return System.IO.File.Exists(Path.Combine(Folder, path)); }
         }
 
         static string Output(string fileName, string arguments, string workingDirectory = "")
@@ -106,8 +107,8 @@ namespace LETOUpdate.Tests
 
         static string ConfigFiles(UpdateRun run)
         {
-            return string.Join("\n", new[] { "C:/Program Files (x86)/Apollosoft/SQLSuite/SQSHosts.ini", "C:/EvmeriaShared/EvmeriaSoft/Evmeria.ini", "C:/Program Files (x86)/Apollosoft/EMIS/EvmeriaEMISService.exe.config",
-                "C:/Program Files (x86)/Apollosoft/EDT/Evmeria.Orpheus.Service.Regulator.exe.config", "C:/Program Files (x86)/Apollosoft/EDT/Evmeria.Orpheus.Service.RegulatorLte.exe.config" }.Select(run.File));
+            return string.Join("\n", new[] { Apollosoft + "SQLSuite/SQSHosts.ini", "C:/EvmeriaShared/EvmeriaSoft/Evmeria.ini", Apollosoft + "EMIS/EvmeriaEMISService.exe.config",
+                Apollosoft + "EDT/Evmeria.Orpheus.Service.Regulator.exe.config", Apollosoft + "EDT/Evmeria.Orpheus.Service.RegulatorLte.exe.config" }.Select(run.File));
         }
 
         [Fact]
@@ -157,14 +158,14 @@ namespace LETOUpdate.Tests
         public void IniAndExeConfigFilesHoldTheNatCodeAndTheReleaseValues()
         {
             UpdateRun run = letoRuns.Value[0];
-            Assert.Contains("NatCode=A12'345", run.File("C:/Program Files (x86)/Apollosoft/SQLSuite/SQSHosts.ini"));
+            Assert.Contains("NatCode=A12'345", run.File(Apollosoft + "SQLSuite/SQSHosts.ini"));
             Assert.Contains("Code=A12'345", run.File("C:/EvmeriaShared/EvmeriaSoft/Evmeria.ini"));
-            string regulator = run.File("C:/Program Files (x86)/Apollosoft/EDT/Evmeria.Orpheus.Service.Regulator.exe.config");
+            string regulator = run.File(Apollosoft + "EDT/Evmeria.Orpheus.Service.Regulator.exe.config");
             Assert.Contains("<add key=\"LogLevel\" value=\"Info\" />", regulator);
             Assert.Contains("<add key=\"NatCode\" value=\"A12'345\" />", regulator);
             Assert.Contains("<add key=\"AwsQueueName\" value=\"leto-regulator\" />", regulator);
-            Assert.Contains("<add key=\"ServiceUrl\" value=\"https://installers.example/IMWebService/\" />", run.File("C:/Program Files (x86)/Apollosoft/EMIS/EvmeriaEMISService.exe.config"));
-            Assert.Contains("<add key=\"AwsRegion\" value=\"eu-west-2\" />", run.File("C:/Program Files (x86)/Apollosoft/EDT/Evmeria.Orpheus.Service.RegulatorLte.exe.config"));
+            Assert.Contains("<add key=\"ServiceUrl\" value=\"https://installers.example/IMWebService/\" />", run.File(Apollosoft + "EMIS/EvmeriaEMISService.exe.config"));
+            Assert.Contains("<add key=\"AwsRegion\" value=\"eu-west-2\" />", run.File(Apollosoft + "EDT/Evmeria.Orpheus.Service.RegulatorLte.exe.config"));
         }
 
         [Fact]
@@ -172,7 +173,7 @@ namespace LETOUpdate.Tests
         {
             UpdateRun run = letoRuns.Value[0];
             Assert.Contains("SQLEXPR_x64_ENU.exe: Exit code 0: Setup /Q /ACTION=Install", run.Log);
-            Assert.True(run.Service("MSSQL$APOLLOMED"));
+            Assert.True(run.Exists("C:/Windows/services/MSSQL$APOLLOMED"));
             string[] expected = { "ALTER LOGIN [sa] WITH PASSWORD", "CREATE DATABASE [EDTV2]", "CREATE TABLE dbo.SourceConfig", "CREATE TABLE dbo.LoaderType", "CREATE TABLE dbo.Practice",
                 "VALUES ('A12''345')", "CREATE LOGIN [NT AUTHORITY\\\\SYSTEM]", "CREATE USER [NT AUTHORITY\\\\SYSTEM]", "ALTER USER [NT AUTHORITY\\\\SYSTEM]", "sp_addrolemember N'db_owner'",
                 "[\"@key\", \"ExtractFolder\"], [\"@value\", \"C:\\\\EvmeriaShared\\\\Extracts\"]", "[\"@name\", \"LETO\"], [\"@duration\", \"60\"]" };
@@ -187,9 +188,9 @@ namespace LETOUpdate.Tests
         {
             UpdateRun run = letoRuns.Value[0];
             foreach (string name in new[] { "Evmeria Leto", "EvmeriaRegulator", "EvmeriaDataCollection", "EvmeriaGuardian" }) Assert.StartsWith("4  RUNNING", run.File("C:/Windows/services/" + name));
-            Assert.True(System.IO.File.Exists(Path.Combine(run.Folder, "C:/Program Files (x86)/Apollosoft/ADC/Evmeria.DataCollection.exe")));
-            Assert.True(System.IO.File.Exists(Path.Combine(run.Folder, "C:/Program Files (x86)/Apollosoft/Guardian/Evmeria.Guardian.exe")));
-            Assert.True(System.IO.File.Exists(Path.Combine(run.Folder, "C:/Program Files (x86)/Apollosoft/SQLSuite/ApPremSQLSuite.exe")));
+            Assert.True(run.Exists(Apollosoft + "ADC/Evmeria.DataCollection.exe"));
+            Assert.True(run.Exists(Apollosoft + "Guardian/Evmeria.Guardian.exe"));
+            Assert.True(run.Exists(Apollosoft + "SQLSuite/ApPremSQLSuite.exe"));
             Assert.Contains("runCommandFromXML: sqlsuiteinstall - SQLSuite install", run.Log);
         }
 
@@ -273,8 +274,8 @@ namespace LETOUpdate.Tests
                 System.IO.File.WriteAllText(Path.Combine(folder, "app/custom.log"), "custom log line");
             });
 
-            Assert.False(run.Service("EvmeriaRegulator"));
-            Assert.False(run.Service("MSSQL$APOLLOMED"));
+            Assert.False(run.Exists("C:/Windows/services/EvmeriaRegulator"));
+            Assert.False(run.Exists("C:/Windows/services/MSSQL$APOLLOMED"));
             Assert.DoesNotContain(run.Web, l => l.Contains("ReturnSQLServer2012InstallLog"));
             Assert.Contains("true: Exit code 0", run.Log);
             Assert.Contains("false: ***FAILED*** Exit code 1", run.Log);
@@ -284,12 +285,12 @@ namespace LETOUpdate.Tests
             Assert.EndsWith("\nleto.practice = 'z'", conf.Trim());
             Assert.Contains("There was an error with this xml entry", run.Log);
             Assert.StartsWith("4  RUNNING", run.File("C:/Windows/services/TestService"));
-            Assert.False(run.Service("OldService"));
+            Assert.False(run.Exists("C:/Windows/services/OldService"));
             Assert.Contains("runCommandFromXML: ***FAILED*** FAILED: Unknown type of 'nosuchmethod'", run.Log);
             Assert.Contains("Download: ***FAILED*** FAILED https://installers.example/IMWebsite/missing.sql: The remote server returned an error: (404)", run.Log);
             Assert.Equal("added", Psql("SELECT \"NAME\" FROM public.\"CUSTOM\""));
             Assert.Contains("custom.log: custom log line", run.Log);
-            Assert.Contains("<add key=\"NatCode\" value=\"Z00123\" />", run.File("C:/Program Files (x86)/Apollosoft/EDT/Evmeria.Orpheus.Service.RegulatorLte.exe.config"));
+            Assert.Contains("<add key=\"NatCode\" value=\"Z00123\" />", run.File(Apollosoft + "EDT/Evmeria.Orpheus.Service.RegulatorLte.exe.config"));
             Assert.Contains("A3Status: Not an A3 machine", run.Log);
         }
 

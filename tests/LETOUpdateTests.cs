@@ -204,7 +204,7 @@ namespace LETOUpdate.Tests
 
             UpdateRun noConfig = RunUpdate("A12345", 21, "");
             Assert.Contains("ConfigXml: ***FAILED*** No root elements were found in the config", noConfig.Log);
-            Assert.Contains("COMPLETE!: Overall result = FAILED check log", noConfig.Log);
+            Assert.Contains(noConfig.Web, l => l.Contains("\"IMKeyDeliverySuccess\"") && l.Contains("\"result\": \"False\""));
 
             UpdateRun qa = RunUpdate("A12345", 7, null, "qateam");
             Assert.Contains("Release: qa release 1.0.0.0", qa.Log);

@@ -75,6 +75,12 @@ namespace EvmeriaIMUpdate_Common
             return Config.Descendants("release").FirstOrDefault(r => string.Equals((string)r.Attribute("type"), releaseType, StringComparison.OrdinalIgnoreCase)) ?? new XElement("release");
         }
 
+        // The release's files of one group ("" for those without a group).
+        private static IEnumerable<XElement> releaseFiles(XDocument Config, string releaseType, string group)
+        {
+            return getRelease(Config, releaseType).Elements("file").Where(f => ((string)f.Attribute("group") ?? "") == group);
+        }
+
         // Runs a program and waits at most waitMs. Returns the exit code (-1 when it could not run
         // or did not end in time) and what it printed.
         private static Tuple<int, string> runProcess(string fileName, string arguments, int waitMs, string input = null)
@@ -427,7 +433,7 @@ namespace EvmeriaIMUpdate_Common
         public static LoggingObjCollection downloadFiles(XDocument Config, string releaseType, string group)
         {
             LoggingObjCollection col = new LoggingObjCollection();
-            foreach (XElement file in getRelease(Config, releaseType).Elements("file").Where(f => ((string)f.Attribute("group") ?? "") == group))
+            foreach (XElement file in releaseFiles(Config, releaseType, group))
             {
                 col.AddRange(downloadFile((string)file.Attribute("url"), (string)file.Attribute("folder")));
             }
@@ -639,7 +645,7 @@ namespace EvmeriaIMUpdate_Common
                 XDocument exeConfig = XDocument.Load(localPath(path));
                 if (exeConfig.Root.Element("appSettings") == null) exeConfig.Root.Add(new XElement("appSettings"));
                 XElement appSettings = exeConfig.Root.Element("appSettings");
-                IEnumerable<XElement> settings = Config == null ? new XElement[0] : getRelease(Config, releaseType).Elements("setting").Where(s => (string)s.Attribute("file") == file);
+                IEnumerable<XElement> settings = getRelease(Config, releaseType).Elements("setting").Where(s => (string)s.Attribute("file") == file);
                 foreach (XElement setting in new[] { new XElement("setting", new XAttribute("key", "NatCode"), new XAttribute("value", natCode)) }.Concat(settings))
                 {
                     string key = (string)setting.Attribute("key");
@@ -663,7 +669,7 @@ namespace EvmeriaIMUpdate_Common
 
         public static LoggingObjCollection updateRegulatorConfigAWS_NatCode(string natCode)
         {
-            return setAppSettings(Apollosoft + @"EDT\Evmeria.Orpheus.Service.Regulator.exe.config", null, "", "", natCode);
+            return setAppSettings(Apollosoft + @"EDT\Evmeria.Orpheus.Service.Regulator.exe.config", new XDocument(), "", "", natCode);
         }
 
         public static LoggingObjCollection updateRegulatorConfigAWS(XDocument Config, string releaseType, string natCode)
@@ -701,7 +707,7 @@ namespace EvmeriaIMUpdate_Common
 
         public static LoggingObjCollection evmeriaSQLSuiteInstall(string releaseType, int clinSysID, XDocument Config, bool showUI)
         {
-            XElement setup = getRelease(Config, releaseType).Elements("file").FirstOrDefault(f => (string)f.Attribute("group") == "sqlsuite" && ((string)f.Attribute("url")).EndsWith(".exe"));
+            XElement setup = releaseFiles(Config, releaseType, "sqlsuite").FirstOrDefault(f => ((string)f.Attribute("url")).EndsWith(".exe"));
             if (setup == null) return new LoggingObjCollection().Add("SQLSuiteInstall", "FAILED: no SQLSuite setup for " + releaseType, false, true);
             return executeExecutable((string)setup.Attribute("folder"), ((string)setup.Attribute("url")).Split('/').Last(), (showUI ? "" : "/S ") + "/DIR=\"" + SQLSuiteFolder + "\"", 600000);
         }

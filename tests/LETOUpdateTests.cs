@@ -289,6 +289,7 @@ namespace LETOUpdate.Tests
             Assert.Contains("runCommandFromXML: ***FAILED*** FAILED: Unknown type of 'nosuchmethod'", run.Log);
             Assert.Contains("Download: ***FAILED*** FAILED https://installers.example/IMWebsite/missing.sql: The remote server returned an error: (404)", run.Log);
             Assert.Equal("added", Psql("SELECT \"NAME\" FROM public.\"CUSTOM\""));
+            Assert.DoesNotContain("EDTV2_Schema.sql: psql", run.Log);
             Assert.Contains("custom.log: custom log line", run.Log);
             Assert.Contains("<add key=\"NatCode\" value=\"Z00123\" />", run.File(Apollosoft + "EDT/Evmeria.Orpheus.Service.RegulatorLte.exe.config"));
             Assert.Contains("A3Status: Not an A3 machine", run.Log);

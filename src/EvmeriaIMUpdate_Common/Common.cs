@@ -405,7 +405,7 @@ namespace EvmeriaIMUpdate_Common
         public static LoggingObjCollection runDownloadedPGSQLFiles(XDocument Config, string releaseType, string clinSysName, int clinSysID, bool QA, int port)
         {
             LoggingObjCollection col = new LoggingObjCollection();
-            foreach (XElement file in getRelease(Config, releaseType).Elements("file").Where(f => ((string)f.Attribute("url")).EndsWith(".sql")))
+            foreach (XElement file in releaseFiles(Config, releaseType, "").Where(f => ((string)f.Attribute("url")).EndsWith(".sql")))
             {
                 string path = Path.Combine((string)file.Attribute("folder"), ((string)file.Attribute("url")).Split('/').Last());
                 try { col.AddRange(runPsql(null, path, "acrweb", port)); }

@@ -432,10 +432,8 @@ namespace RallaZa
                     using (StreamWriter sw = File.CreateText(path))
                     {
                         sw.WriteLine(DateTime.Now + " - Log started");
-                        sw.WriteLine(DateTime.Now + " - " + eventStr + ": " + messageStr);
                     }
                 }
-                else
                 {
                     using (StreamWriter sw = File.AppendText(path))
                     {
@@ -559,7 +557,7 @@ namespace RallaZa
                                 {
                                     LoggingCol(EvmeriaIMUpdate_Common.Common.downloadSQLSuiteFiles(Config, releaseType.ToLower(), clinSysName));
                                     LoggingCol(EvmeriaIMUpdate_Common.Common.evmeriaSQLSuiteInstall(releaseType.ToLower(), ClinSysID, Config, false));
-                                    if (!EvmeriaIMUpdate_Common.Common.isSQLSuiteInstalled()) Logging("SQLSuiteInstall", "Failed to install SQLSuite", true, true);
+                                    if (!EvmeriaIMUpdate_Common.Common.isSQLSuiteInstalled()) Logging("SQLSuiteInstall", "Failed to install SQLSuite", false, true);
                                 }
                                 else
                                 {

@@ -232,20 +232,25 @@ namespace LETOUpdate.Tests
         }
 
         [Fact]
-        public void MissingSqlServerAfterTheSetupIsReportedFalse()
+        public void MissingSqlServerOrSqlSuiteAfterTheSetupIsAFailure()
         {
-            string setup = Path.Combine(Site, "Installers/SQLEXPR_x64_ENU.exe");
+            string setup = Path.Combine(Site, "Installers/SQLEXPR_x64_ENU.exe"), sqlSuiteSetup = Path.Combine(Site, "SQLSuite/SQLSuiteSetup.exe");
             System.IO.File.Move(setup, setup + ".away");
+            // A SQLSuite setup that ends with exit code 0 and installs nothing.
+            System.IO.File.WriteAllText(Path.Combine(Site, "nothing.cs"), "class Setup { static void Main() { } }");
+            Output("mcs", "-out:\"" + sqlSuiteSetup + "\" \"" + Path.Combine(Site, "nothing.cs") + "\"");
             try
             {
                 UpdateRun run = RunUpdate("A12345", 21);
                 Assert.Contains("ERROR: MSSQL$APOLLOMED service does not exist after install attempt.", run.Log);
+                Assert.Contains("SQLSuiteInstall: ***FAILED*** Failed to install SQLSuite", run.Log);
                 Assert.Contains(run.Web, l => l.Contains("\"ReturnSQLServer2012InstallLog\"") && l.Contains("\"result\": \"False\""));
                 Assert.Empty(run.Sql);
             }
             finally
             {
                 System.IO.File.Move(setup + ".away", setup);
+                System.IO.File.Copy(setup, sqlSuiteSetup, true);
             }
         }
 

@@ -109,9 +109,9 @@ namespace RallaZa
             machineName = machineNameLoggingCol.Item1;
             LoggingCol(machineNameLoggingCol.Item2);
 
-            Tuple<string, EvmeriaIMUpdate_Common.Common.LoggingObjCollection> logPLMISessionNameLoggingCol = EvmeriaIMUpdate_Common.Common.LogLMISessionID();
-            LogLMISessionName = logPLMISessionNameLoggingCol.Item1;
-            LoggingCol(logPLMISessionNameLoggingCol.Item2);
+            Tuple<string, EvmeriaIMUpdate_Common.Common.LoggingObjCollection> logLMISessionNameLoggingCol = EvmeriaIMUpdate_Common.Common.LogLMISessionID();
+            LogLMISessionName = logLMISessionNameLoggingCol.Item1;
+            LoggingCol(logLMISessionNameLoggingCol.Item2);
 
             Tuple<bool, EvmeriaIMUpdate_Common.Common.LoggingObjCollection> ranAsAdminLoggingCol = EvmeriaIMUpdate_Common.Common.ranAsAdmin();
             ranAsAdmin = ranAsAdminLoggingCol.Item1;

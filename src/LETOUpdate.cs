@@ -59,10 +59,8 @@ namespace RallaZa
             // then creates the file with a "Log started" line.
             EvmeriaIMUpdate_Common.Common.removeLogFile(Application.StartupPath);
 
-            String commandLine = "";
             foreach (var arg in Environment.GetCommandLineArgs())
             {
-                commandLine += arg;
                 // Arguments are matched by lowercase substring, so "/showui", "-ShowUI" and
                 // "showui" all count. The branches are exclusive, so an argument containing two
                 // keywords sets only the first in this order.
